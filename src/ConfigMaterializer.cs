@@ -12,8 +12,8 @@ namespace BeldaVel {
   /// </summary>
   internal static class ConfigMaterializer {
     internal static readonly string[][] Files = new string[][] {
-      new string[] {"celestial.config.pak","Mir4Client/MirMobile/Content/Paks/zzz_Celestial_Config_P.pak","5505a3d1a9296032a06e2899256b85c4facfada23fe91029556623bd58ada962"},
-      new string[] {"celestial.google-services.json","Mir4Client/MirMobile/Content/additional/google-services.json","0afd11e69a9cf55a2d4d9e45304d22c3657e6591d4406509b38087a1d38cbc61"}
+      new string[] {"celestial.config.pak","Mir4Client/MirMobile/Content/Paks/zzz_Celestial_Config_P.pak","e3b0c44298fc1c149afbf4c8996fb92427ae41e4649b934ca495991b7852b855"},
+      new string[] {"celestial.google-services.json","Mir4Client/MirMobile/Content/additional/google-services.json","ca3d163bab055381827226140568f3bef7eaac187cebd76878e0b63e9e442356"}
     };
     internal static void Apply(string root, Action<string> trace, bool gameRequired) {
       foreach(var item in Files) {
