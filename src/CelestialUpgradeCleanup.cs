@@ -30,7 +30,7 @@ namespace BeldaVel {
       // release lists a path twice.
       var catalog=release.files.ToDictionary(f=>f.path,f=>f.sha256,StringComparer.OrdinalIgnoreCase);
       // The running executable is excluded so cleanup never tries to delete itself.
-      string current=Path.GetFullPath(Assembly.GetEntryAssembly()!=null?Assembly.GetEntryAssembly().Location:"");
+      string current=Assembly.GetEntryAssembly()!=null?Path.GetFullPath(Assembly.GetEntryAssembly().Location):"";
       string[] protected_=SempreProtegidos.Concat(list.protegidos ?? new string[0]).ToArray();
       int deleted=0, skipped=0, quarantined=0; long recovered=0;
       foreach(var item in list.itens ?? new CleanupItem[0]) {
