@@ -35,6 +35,7 @@ namespace BeldaVel.Tests {
         string transaction=Guid.NewGuid().ToString("N");
         install.Write(".celestial-updates/"+transaction+"/blob","staged");
         install.Write(".celestial-updates/completed-"+transaction+".json","{}");
+        install.Write("Mir4Launcher/reg_redirect.dll","stale");
         var list=new CleanupList { versao=1, itens=items.ToArray(), quarentena_dias=14, staging_dias=7 };
         string uninstall=@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\GalraDorTest-"+transaction;
         using(var key=Registry.CurrentUser.CreateSubKey(uninstall)) key.SetValue("InstallLocation",install.Root);
