@@ -31,28 +31,30 @@ namespace BeldaVel.Tests {
     readonly UpdateServer server;
     public ModeTests(UpdateServer server) { this.server=server; }
 
-    /// <summary>Publishes a format-1 release whose files read "path 2" and runs the program in a fresh installation.</summary>
-    string Run(Installation install,string mode,out int code,out string published) {
-      string release=Path.Combine(server.Folder,"release-"+mode), web=Path.Combine(server.Folder,"www","updates");
+    /// <summary>Publishes a format-1 release whose files read "path 2" and runs the program, installed as program, in a fresh installation.</summary>
+    string Run(Installation install,string program,string mode,out int code,out string published) {
+      string release=Path.Combine(server.Folder,"release"), web=Path.Combine(server.Folder,"www","updates");
       foreach(var path in Installation.Paths(1)) { string file=Path.Combine(release,path); Directory.CreateDirectory(Path.GetDirectoryName(file)); File.WriteAllText(file,path+" 2"); }
       int publishCode; UpdateServer.Run("python3","\""+Path.Combine(UpdateServer.Repository,"stubs","update-server")+"\" publish \""+release+"\" \""+web+"\" --launcher-version 9",out publishCode);
       Assert.Equal(0,publishCode); published=File.ReadAllText(Path.Combine(web,"components.json"));
       string built=AppDomain.CurrentDomain.BaseDirectory;
-      File.Copy(Path.Combine(built,"GalraDor.exe"),install.PathOf("GalraDor.exe"));
-      File.Copy(Path.Combine(UpdateServer.Repository,"src","App.config"),install.PathOf("GalraDor.exe.config"));
+      Directory.CreateDirectory(Path.GetDirectoryName(install.PathOf(program)));
+      File.Copy(Path.Combine(built,"GalraDor.exe"),install.PathOf(program));
+      File.Copy(Path.Combine(UpdateServer.Repository,"src","App.config"),install.PathOf(program+".config"));
       File.Copy(Path.Combine(built,"Mir4Launcher.exe"),install.PathOf("Mir4Launcher/Mir4Launcher.exe"),true);
-      return UpdateServer.Run("mono","\""+install.PathOf("GalraDor.exe")+"\" "+mode,out code);
+      return UpdateServer.Run("mono","\""+install.PathOf(program)+"\" "+mode,out code);
     }
     static void Landed(Installation install,IEnumerable<string> paths) { foreach(var path in paths) Assert.Equal(path+" 2",File.ReadAllText(install.PathOf(path))); }
 
     [Fact]
     public void ComponentsModeInstallsTheRedirectComponentsAndHandsOverToTheLauncher() {
       using(var install=new Installation()) {
-        int code; string published, output=Run(install,"components",out code,out published);
+        int code; string published, output=Run(install,"GalraDor.exe","components",out code,out published);
         Assert.Contains("components_ok revision=1 changed=2 cached=False",output);
         Landed(install,new[] { "Mir4Launcher/reg_redirect.dll", "Mir4Launcher/mir4_redirect.ini" });
         Assert.Equal(published,File.ReadAllText(install.PathOf(".celestial-updates/accepted.json")));
         Assert.Contains("launcher_handoff ",output);
+        Assert.Contains("launcher_stub ",output);
       }
     }
 
@@ -61,7 +63,7 @@ namespace BeldaVel.Tests {
       using(var install=new Installation()) {
         install.Write(Engine.GameExecutable,"client");
         foreach(var item in ConfigMaterializer.Files) Directory.CreateDirectory(Path.GetDirectoryName(install.PathOf(item[1])));
-        int code; string published, output=Run(install,"game",out code,out published);
+        int code; string published, output=Run(install,"GalraDor.exe","game",out code,out published);
         Assert.True(code==0,output);
         Landed(install,new[] { "Mir4Client/MirMobile/Binaries/Win64/gmesdk.dll", "Mir4Client/MirMobile/Binaries/Win64/mir4_redirect.ini" });
         foreach(var item in ConfigMaterializer.Files) Assert.Equal(item[2],Engine.Hash(File.ReadAllBytes(install.PathOf(item[1]))));
@@ -69,10 +71,10 @@ namespace BeldaVel.Tests {
     }
 
     [Fact]
-    public void LauncherModeInstallsEverythingOutsideTheClientAndRecordsTheLauncherVersion() {
+    public void TheLaunchersUpdaterInstallsEverythingOutsideTheClientAndRecordsTheLauncherVersion() {
       using(var install=new Installation()) {
         install.Write("userdata/720_gamedata.mgd","{\"client_version\":\"5\",\"region\":\"eu\"}");
-        int code; string published, output=Run(install,"launcher",out code,out published);
+        int code; string published, output=Run(install,"Mir4Launcher/updater/Mir4LauncherUpdater.exe","",out code,out published);
         Assert.True(code==0,output);
         Landed(install,Installation.Paths(1).Where(p=>!p.StartsWith("Mir4Client/")));
         var data=new JavaScriptSerializer().Deserialize<Dictionary<string,object>>(File.ReadAllText(install.PathOf("userdata/720_gamedata.mgd")));
