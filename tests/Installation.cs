@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
 using System.Web.Script.Serialization;
-using BeldaVel;
 
 namespace BeldaVel.Tests {
   /// <summary>
@@ -32,15 +31,14 @@ namespace BeldaVel.Tests {
     internal static IEnumerable<string> Paths(int format) { return (HashSet<string>)typeof(Engine).GetField(format==2?"StaticAllowed":"Allowed",BindingFlags.NonPublic|BindingFlags.Static).GetValue(null); }
     /// <summary>A release with every path of its format, each file's text being its path and the content tag; the blobs are served.</summary>
     internal Release Release(long revision,string content="1",int format=1,int days=30) {
-      var files=Paths(format).Select(p=>{ byte[] data=Encoding.UTF8.GetBytes(p+" "+content); Served[Prefix+"blobs/"+global::BeldaVel.Engine.Hash(data)]=data; return new Entry { path=p, sha256=global::BeldaVel.Engine.Hash(data), size=data.Length }; });
+      var files=Paths(format).Select(p=>{ byte[] data=Encoding.UTF8.GetBytes(p+" "+content); string sha=global::BeldaVel.Engine.Hash(data); Served[Prefix+"blobs/"+sha]=data; return new Entry { path=p, sha256=sha, size=data.Length }; });
       return new Release { format=format, channel="live", revision=revision, launcherVersion=7, expiresUtc=DateTime.UtcNow.AddDays(days).ToString("yyyy-MM-ddTHH:mm:ssZ",System.Globalization.CultureInfo.InvariantCulture), files=files.ToArray() };
     }
-    internal string Sign(Release release) { return Sign(Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(release))); }
-    internal string Sign(byte[] payload) {
-      byte[] signature=key.SignData(payload,CryptoConfig.MapNameToOID("SHA256"));
+    internal string Sign(Release release) {
+      byte[] payload=Encoding.UTF8.GetBytes(new JavaScriptSerializer().Serialize(release)), signature=key.SignData(payload,CryptoConfig.MapNameToOID("SHA256"));
       return new JavaScriptSerializer().Serialize(new SignedEnvelope { payload=Convert.ToBase64String(payload), signature=Convert.ToBase64String(signature) });
     }
-    /// <summary>Serves the signed release as components.json and returns the envelope.</summary>
-    internal string Publish(Release release) { string envelope=Sign(release); Served[Prefix+"components.json"]=Encoding.UTF8.GetBytes(envelope); return envelope; }
+    /// <summary>Serves the signed release as components.json.</summary>
+    internal void Publish(Release release) { Served[Prefix+"components.json"]=Encoding.UTF8.GetBytes(Sign(release)); }
   }
 }
