@@ -36,7 +36,8 @@ namespace BeldaVel {
       foreach(var item in list.itens ?? new CleanupItem[0]) {
         string rel; if(!Allowed(root,item.path,protected_,catalog,out rel) || !File.Exists(rel)) continue;
         if(String.Equals(rel,current,StringComparison.OrdinalIgnoreCase)){ skipped++; trace("cleanup_skip_running "+item.path); continue; }
-        long bytes=new FileInfo(rel).Length; string actualSha=Sha(rel);
+        long bytes=new FileInfo(rel).Length; string actualSha;
+        try { actualSha=Sha(rel); } catch(IOException) { skipped++; trace("cleanup_skip_locked "+item.path); continue; }
         // Deletes only files whose hash matches a listed version, so a file the user replaced or
         // that was updated stays.
         if(item.sha256==null || !item.sha256.Contains(actualSha)){ skipped++; trace("cleanup_skip_sha "+item.path); continue; }

@@ -33,8 +33,9 @@ namespace BeldaVel {
         // An already correct file is left untouched, so repeated runs write nothing.
         if(File.Exists(target) && Sha(File.ReadAllBytes(target))==item[2]) continue;
         // Writing to a sibling temp file and flushing to disk first means the target is only
-        // swapped once the full content is on the volume.
-        string temp=target+".celestial-tmp"; using(var stream=new FileStream(temp,FileMode.Create,FileAccess.Write,FileShare.None)){ stream.Write(data,0,data.Length); stream.Flush(true); }
+        // swapped once the full content is on the volume. A file or link left at the temp name is
+        // deleted first and CreateNew refuses one made since, so the write never follows a link.
+        string temp=target+".celestial-tmp"; File.Delete(temp); using(var stream=new FileStream(temp,FileMode.CreateNew,FileAccess.Write,FileShare.None)){ stream.Write(data,0,data.Length); stream.Flush(true); }
         if(File.Exists(target)) File.Replace(temp,target,null); else File.Move(temp,target);
         // Re-hashing after the swap catches a write that silently changed the content.
         if(Sha(File.ReadAllBytes(target))!=item[2]) throw new IOException("Configuration verification failed: "+item[1]);
