@@ -8,11 +8,8 @@ using System.Net.Security;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
-using System.Security.Principal;
 using System.Text;
-using System.Threading;
 using System.Web.Script.Serialization;
-using Microsoft.Win32.SafeHandles;
 
 namespace BeldaVel {
     public sealed class SignedEnvelope { public string payload, signature; }

@@ -3,8 +3,6 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Pipes;
 using System.Security.Cryptography;
-using System.Security.Principal;
-using System.Text;
 
 namespace BeldaVel {
   internal static class LauncherHandoff {
@@ -22,7 +20,7 @@ namespace BeldaVel {
         // The parent must drop its copies of the client ends; otherwise the pipes never report end
         // of stream when the child exits and reads could wait forever.
         output.DisposeLocalCopyOfClientHandle(); input.DisposeLocalCopyOfClientHandle();
-        byte[] challenge=new byte[32]; using(var rng=new System.Security.Cryptography.RNGCryptoServiceProvider()) rng.GetBytes(challenge);
+        byte[] challenge=new byte[32]; using(var rng=new RNGCryptoServiceProvider()) rng.GetBytes(challenge);
         try {
           output.Write(challenge,0,challenge.Length); output.Flush();
           // The child proves it holds the channel by echoing the random 32 bytes within the
