@@ -263,7 +263,7 @@ namespace BeldaVel {
                 Release candidate = Verify(envelope, false);
                 // Rollback rule: a lower revision is refused, and an equal revision is accepted
                 // only if the envelope text is byte-identical to the one already accepted.
-                if (previous != null) { Release accepted_ = Verify(previous, true); if (candidate.revision < accepted_.revision || (candidate.revision == accepted_.revision && envelope != previous)) throw new InvalidDataException("Component manifest rollback or revision conflict rejected."); }
+                if (previous != null) { Release recorded = Verify(previous, true); if (candidate.revision < recorded.revision || (candidate.revision == recorded.revision && envelope != previous)) throw new InvalidDataException("Component manifest rollback or revision conflict rejected."); }
                 Entry[] selected = Selected(candidate, mode);
                 Entry[] changed = selected.Where(e => !Matches(Target(e.path), e)).ToArray();
                 // A cached release can confirm files but never trigger installs, because nothing
@@ -317,7 +317,7 @@ namespace BeldaVel {
             foreach (Entry entry in changed) if (!Matches(Path.Combine(staging, entry.sha256), entry)) throw new InvalidDataException("Recovery payload is missing or invalid.");
             // Same in-use probe as in Synchronize, repeated because recovery can run in a new
             // process.
-            foreach (Entry entry in changed) { string target = Target(entry.path); bool own = OwnExecutable(entry.path, target); if (File.Exists(target) && !own) { using (File.Open(target, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } } }
+            foreach (Entry entry in changed) { string target = Target(entry.path); if (File.Exists(target) && !OwnExecutable(entry.path, target)) { using (File.Open(target, FileMode.Open, FileAccess.ReadWrite, FileShare.None)) { } } }
             int count = 0;
             foreach (Entry entry in changed) { InstallStaged(Path.Combine(staging, entry.sha256), entry); if (!Matches(Target(entry.path), entry)) throw new IOException("Component verification failed after replacement."); if (AfterCommit != null) AfterCommit(++count); }
             if (journal.mode == "launcher") RecordLauncherVersion(expected.launcherVersion);

@@ -32,24 +32,24 @@ namespace BeldaVel {
       string[] protected_=SempreProtegidos.Concat(list.protegidos ?? new string[0]).ToArray();
       int deleted=0, skipped=0, quarantined=0; long recovered=0;
       foreach(var item in list.itens ?? new CleanupItem[0]) {
-        string rel; if(!Allowed(root,item.path,protected_,catalog,out rel) || !File.Exists(rel)) continue;
-        if(String.Equals(rel,current,StringComparison.OrdinalIgnoreCase)){ skipped++; trace("cleanup_skip_running "+item.path); continue; }
-        long bytes=new FileInfo(rel).Length; string actualSha;
-        try { actualSha=Sha(rel); } catch(IOException) { skipped++; trace("cleanup_skip_locked "+item.path); continue; }
+        string full; if(!Allowed(root,item.path,protected_,catalog,out full) || !File.Exists(full)) continue;
+        if(String.Equals(full,current,StringComparison.OrdinalIgnoreCase)){ skipped++; trace("cleanup_skip_running "+item.path); continue; }
+        long bytes=new FileInfo(full).Length; string actualSha;
+        try { actualSha=Sha(full); } catch(IOException) { skipped++; trace("cleanup_skip_locked "+item.path); continue; }
         // Deletes only files whose hash matches a listed version, so a file the user replaced or
         // that was updated stays.
         if(item.sha256==null || !item.sha256.Contains(actualSha)){ skipped++; trace("cleanup_skip_sha "+item.path); continue; }
         if(!ConditionOk(root,item,catalog,trace)){ skipped++; continue; }
-        if(TryDelete(rel,trace,item.path)){ deleted++; recovered+=bytes; trace("cleanup_deleted "+item.path+" "+actualSha.Substring(0,12)+" "+bytes); } else skipped++;
+        if(TryDelete(full,trace,item.path)){ deleted++; recovered+=bytes; trace("cleanup_deleted "+item.path+" "+actualSha.Substring(0,12)+" "+bytes); } else skipped++;
       }
       string package=Path.Combine(root,".celestial-updates"), dateText=nowUtc.ToString("yyyyMMdd",System.Globalization.CultureInfo.InvariantCulture);
       foreach(var item in list.quarentena ?? new CleanupQuarantine[0]) {
-        string rel; if(!Allowed(root,item.path,protected_,catalog,out rel) || !File.Exists(rel)) continue;
+        string full; if(!Allowed(root,item.path,protected_,catalog,out full) || !File.Exists(full)) continue;
         // A date folder per run groups the files so a whole day can be purged at once.
         string target=Path.Combine(package,"quarantine",dateText,item.path.Replace('/',Path.DirectorySeparatorChar)); if(!Inside(root,target)) continue;
         // A name clash within the same day gets a random suffix instead of overwriting the earlier
         // copy.
-        try { Directory.CreateDirectory(Path.GetDirectoryName(target)); if(File.Exists(target)) target+="."+Guid.NewGuid().ToString("N"); File.Move(rel,target); quarantined++; trace("cleanup_quarantined "+item.path); }
+        try { Directory.CreateDirectory(Path.GetDirectoryName(target)); if(File.Exists(target)) target+="."+Guid.NewGuid().ToString("N"); File.Move(full,target); quarantined++; trace("cleanup_quarantined "+item.path); }
         catch(IOException) { skipped++; trace("cleanup_skip_locked "+item.path); }
         catch(UnauthorizedAccessException) { skipped++; trace("cleanup_skip_denied "+item.path); }
       }

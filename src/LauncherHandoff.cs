@@ -16,7 +16,7 @@ namespace BeldaVel {
         // The child finds its pipe ends through this variable as "outHandle,inHandle", written
         // from its own side.
         start.EnvironmentVariables["CELESTIAL_HANDOFF"]=output.GetClientHandleAsString()+","+input.GetClientHandleAsString();
-        using(var process=Process.Start(start)){}
+        using(Process.Start(start)){}
         // The parent must drop its copies of the client ends; otherwise the pipes never report end
         // of stream when the child exits and reads could wait forever.
         output.DisposeLocalCopyOfClientHandle(); input.DisposeLocalCopyOfClientHandle();
